@@ -1,0 +1,38 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+
+namespace clishare
+{
+    public class IniFile
+    {
+        public string path ;
+        [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern Int64 WritePrivateProfileString(string section, string key, string val, string filePath);
+        [DllImport("kernel32.dll",CharSet = CharSet.Auto)]
+        
+        private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
+
+        /// <summary>
+        /// INIPATH
+        /// </summary>
+        /// <param name="INIPath"></param>
+        public IniFile(string INIPath)
+        {
+            path = INIPath;
+        }
+        public void IniWriteValue(string Section,string Key, string Value)
+        {
+            WritePrivateProfileString(Section, Key, Value, this.path);
+        }
+ 
+        public string IniReadValue(string Section,string Key)
+        {
+            StringBuilder temp = new StringBuilder(255);
+            int i = GetPrivateProfileString(Section,Key,"", temp, 255, this.path);
+            return temp.ToString();
+        }
+
+  
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace clishare
+{
+    internal class Translate
+    {
+        public Translate()
+        {
+        }
+
+    }
+}
