@@ -18,7 +18,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Win32;
 
 namespace clishare
 {

@@ -465,6 +465,7 @@ namespace clishare
                 messaggio_out = CommandAdmintted.LOGOUT + UtilityVarie.format_send(_IP_Local.ToString(), "IP") + _id + _Ope;
                 sendSync(messaggio_out);
                 UtilityVarie.log("SB [" + messaggio_out + "] -> " + _TCPChannel.Client.RemoteEndPoint + "(" + _TCPChannel.Client.LocalEndPoint + ")", "log");
+                logined = false;
             }
             if (connected)
                 _TCPChannel.Close();
