@@ -247,24 +247,26 @@ namespace clishare
             if (n > _next_chunk)
                 return;
             bool ripetuto = n < _next_chunk;
-            if (!ripetuto && n == 0)
-            {
-                string msg = Encoding.UTF8.GetString(data);
-                int l = GlobalVariables._MaxPathLength;
-                fi._NameFile = msg.Substring(_header_size, l).Trim();
-                fi._size = Convert.ToInt64(msg.Substring(_header_size + l, 10).Trim());
-                fi._NumChunk = Convert.ToInt32(msg.Substring(_header_size + l + 10, 10).Trim());
-                fi._File_writer = new BinaryWriter(File.Create(CommandLine.Parameters.FileName));
-                GlobalVariables.Fmain.UpdateLabelSize(fi._size + " byte");
-                UtilityVarie.log("PB file " + fi._NameFile + " " + fi._size + " byte in " + fi._NumChunk + " chunk", "log");
-                _TStart = DateTime.Now;
-            }
-            else if (!ripetuto)
-            {
-                fi._File_writer.Write(data, _header_size, data.Length - _header_size);
-            }
             if (!ripetuto)
+            {
+                if (n == 0)
+                {
+                    string msg = Encoding.UTF8.GetString(data);
+                    int l = GlobalVariables._MaxPathLength;
+                    fi._NameFile = msg.Substring(_header_size, l).Trim();
+                    fi._size = Convert.ToInt64(msg.Substring(_header_size + l, 10).Trim());
+                    fi._NumChunk = Convert.ToInt32(msg.Substring(_header_size + l + 10, 10).Trim());
+                    fi._File_writer = new BinaryWriter(File.Create(CommandLine.Parameters.FileName));
+                    GlobalVariables.Fmain.UpdateLabelSize(fi._size + " byte");
+                    UtilityVarie.log("PB file " + fi._NameFile + " " + fi._size + " byte in " + fi._NumChunk + " chunk", "log");
+                    _TStart = DateTime.Now;
+                }
+                else
+                {
+                    fi._File_writer.Write(data, _header_size, data.Length - _header_size);
+                }
                 _next_chunk++;
+            }
             send(Encoding.UTF8.GetBytes("CHUNKACKNO" + UtilityVarie.format_send(n.ToString(), "NUMCHUNK")), false);
             if (ripetuto)
                 return;
