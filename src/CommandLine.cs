@@ -14,8 +14,8 @@ namespace clishare
         private static string FindParameter(string parameterName)
         {
             var cl = Environment.CommandLine.ToLower();
-            var nameParam = " /" + parameterName.ToLower();
-            var namePar = " -" + parameterName.ToLower();
+            var nameParam = " /" + parameterName.ToLower() + " ";
+            var namePar = " -" + parameterName.ToLower() + " ";
 
             if(cl.Contains (nameParam) || cl.Contains (namePar))
             {

@@ -417,6 +417,7 @@ namespace clishare
                             catch (Exception ex)
                             {
                                 this.Interrompi("ER", ex.Message);
+                                return;
                             }
                         }
 

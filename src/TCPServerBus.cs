@@ -294,11 +294,15 @@ namespace clishare
                 try
                 {
                     var n = 1;
+                    IAsyncResult result = null;
                     do
                     {
                         UtilityVarie.log("Connnect to server attempt " + n, "log");
-                        IAsyncResult result = _TCPChannel.BeginConnect(_endpoint_server.Address, _endpoint_server.Port, null, null);
-                        connected = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(2));
+                        if (result == null || result.IsCompleted)
+                            result = _TCPChannel.BeginConnect(_endpoint_server.Address, _endpoint_server.Port, null, null);
+                        connected = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(2)) && _TCPChannel.Client.Connected;
+                        if (connected)
+                            _TCPChannel.EndConnect(result);
                         n++;
                         if (!connected)
                         {
@@ -357,6 +361,7 @@ namespace clishare
                 {
                     try
                     {
+                        n++;
                         sendSync(messaggio_out);
                         UtilityVarie.log("SB [" + messaggio_out + "] -> " + _endpoint_server + "(" + _TCPChannel.Client.LocalEndPoint + ")", "log");
                         _TCPChannel.Client.Receive(data_received);
@@ -370,7 +375,6 @@ namespace clishare
                             logined = true;
                             ip_public = IPAddress.Parse(messaggio_in);
                         }
-                        n++;
                         if (!logined)
                         {
                             Thread.Sleep(500);
@@ -467,8 +471,7 @@ namespace clishare
                 UtilityVarie.log("SB [" + messaggio_out + "] -> " + _TCPChannel.Client.RemoteEndPoint + "(" + _TCPChannel.Client.LocalEndPoint + ")", "log");
                 logined = false;
             }
-            if (connected)
-                _TCPChannel.Close();
+            _TCPChannel.Close();
 
         }
         //------------------------------------
