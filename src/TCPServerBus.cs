@@ -99,11 +99,11 @@ namespace clishare
                             case "DOOPEPEER2":
                                 var ip_priv = messaggio_info.Substring(10, 15).Trim();
                                 var sport = messaggio_info.Substring(25, 5).Trim();
-                                var ip_pub_remote = messaggio_info.Substring(30, 36).Trim();
-                                var id = messaggio_info.Substring(66, 15).Trim();
+                                var id_remote = messaggio_info.Substring(30, 36).Trim();
+                                var ip_pub_remote = messaggio_info.Substring(66, 15).Trim();
                                 var tipo = messaggio_info.Substring(81, 1).Trim();
 
-                                GlobalVariables.Fmain._connector._peerBus = new UDPPeerBus(new Guid(ip_pub_remote), ip_priv, id, tipo, Convert.ToInt32(sport), _UDP_Port);
+                                GlobalVariables.Fmain._connector._peerBus = new UDPPeerBus(new Guid(id_remote), ip_priv, ip_pub_remote, tipo, Convert.ToInt32(sport), _UDP_Port);
                                 bad_responce = false;
                                 break;
                             case "NOP2PCONNE":
@@ -154,8 +154,8 @@ namespace clishare
 
                 if (GlobalVariables.Fmain._connector._peerBus != null)
                 {
-                    var tiipo = GlobalVariables.Fmain._connector._peerBus._tipo;
-                    if (GlobalVariables.Fmain._connector.ConnectWithPeer(tiipo))
+                    var tipo = GlobalVariables.Fmain._connector._peerBus._tipo;
+                    if (GlobalVariables.Fmain._connector.ConnectWithPeer(tipo))
                     {
                         switch (CommandLine.Parameters.Command)
                         {
