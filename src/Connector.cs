@@ -54,7 +54,6 @@ namespace clishare
         }
         public Boolean ConnectWithPeer(string tipo)
         {
-            byte[] data_received = new byte[512];
             string messaggio = null;
             string message_rcv = null;
             Boolean conn = false;

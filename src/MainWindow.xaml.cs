@@ -317,7 +317,7 @@ namespace clishare
                 writestat("sizetrans", bytes.ToString());
                 // remain_min % 60 keeps minutes under an hour, and remain_hrs counts whole hours.
                 int remain_min = remain / 60;
-                int remain_sec = Convert.ToInt32(remain % 60);
+                int remain_sec = remain % 60;
                 int remain_hrs = remain_min / 60;
                 l_velocita.Content = speedk.ToString("0.0") + " Kb/s (" + remain_hrs.ToString("00") + ":" + (remain_min % 60).ToString("00") + ":" + remain_sec.ToString("00") + ") ";
             }
